@@ -128,7 +128,7 @@ namespace DropCrate
 
         private void OnDestroy()
         {
-            m_harmony?.UnpatchSelf();
+            m_harmony?.UnpatchAll(m_harmony.Id);
         }
     }
 
