@@ -27,6 +27,9 @@ namespace DropCrate.Tests
             Assert.Equal(mean.z, crate.transform.position.z, 3);
             Assert.Contains($"DropCrate: Swept 12 items into new Drop Crate at {crate.transform.position}.", Output);
             Assert.Contains("Wood:30;Stone:30", crate.NetView.GetZDO().GetString(ZDOVars.s_items));
+            string[] spawned = Object.FindObjectsOfType<Transform>().Select(t => t.gameObject.name).ToArray();
+            Assert.Contains("vfx_ItemDrop(Clone)", spawned);
+            Assert.Contains("sfx_chest_open(Clone)", spawned);
         }
 
         [Fact]
