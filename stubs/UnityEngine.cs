@@ -95,7 +95,7 @@ namespace UnityEngine
             {
                 foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if ((field.Attributes & FieldAttributes.NotSerialized) == 0)
+                    if (!field.IsNotSerialized)
                     {
                         field.SetValue(to, CopyValue(field.GetValue(from), map));
                     }

@@ -101,8 +101,7 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, Shader> s_builtIn = new[]
         {
-            new Shader("Standard", "_Color", "_MainTex", "_Metallic", "_Glossiness"),
-            new Shader("Unlit/Texture", "_MainTex")
+            new Shader("Standard", "_Color", "_MainTex", "_Metallic", "_Glossiness")
         }.ToDictionary(s => s.name);
 
         internal readonly string[] m_properties;
