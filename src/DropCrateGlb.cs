@@ -277,6 +277,16 @@ namespace DropCrate
                                 allTriangles.Add(shiftedIndices);
                             }
                         }
+                        else if (pos != null)
+                        {
+                            // A primitive without indices draws its vertices in order.
+                            int[] sequentialIndices = new int[pos.Length];
+                            for (int i = 0; i < pos.Length; i++)
+                            {
+                                sequentialIndices[i] = i + vertexOffset;
+                            }
+                            allTriangles.Add(sequentialIndices);
+                        }
 
                         // Each primitive appends exactly one material, so material slot p matches
                         // primitive p.
@@ -388,11 +398,12 @@ namespace DropCrate
 
                 if (gNode.mesh >= 0 && gNode.mesh < builtMeshes.Length)
                 {
-                    // The mesh's recentring offset is added back only when the node has no
-                    // explicit translation. Nodes that do have one keep that translation as given.
-                    if (gNode.translation == null || gNode.translation.Length < 3)
+                    // The mesh's recentring offset is added back in the node's rotation and scale,
+                    // and taken off the node's children so they keep their glTF places.
+                    obj.transform.localPosition += obj.transform.localRotation * Vector3.Scale(obj.transform.localScale, meshCenters[gNode.mesh]);
+                    foreach (Transform child in obj.transform)
                     {
-                        obj.transform.localPosition += meshCenters[gNode.mesh];
+                        child.localPosition -= meshCenters[gNode.mesh];
                     }
 
                     MeshFilter mf = obj.AddComponent<MeshFilter>();

@@ -62,11 +62,12 @@ namespace DropCrate
         }
 
         /// <summary>
-        /// Called on each Minimap start. The flag makes sure only one sprite is ever appended.
+        /// Called on each Minimap start. The flag and the icon check make sure each minimap gets
+        /// the sprite once; a world loaded again has a new minimap without it.
         /// </summary>
         public static void RegisterCustomPin()
         {
-            if (s_pinRegistered || Minimap.instance == null)
+            if (Minimap.instance == null || (s_pinRegistered && Minimap.instance.m_icons.Exists(icon => icon.m_name == DropCratePinType)))
             {
                 return;
             }

@@ -2,6 +2,7 @@
 // transforms and the frame loop. It keeps the engine's rules that the plugin relies on and draws
 // nothing.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -221,7 +222,7 @@ namespace UnityEngine
         [NonSerialized] internal bool m_started;
     }
 
-    public sealed class Transform : Component
+    public sealed class Transform : Component, IEnumerable
     {
         internal Transform m_parent;
         internal readonly List<Transform> m_children = new List<Transform>();
@@ -239,6 +240,8 @@ namespace UnityEngine
         }
 
         public Transform Find(string name) => m_children.FirstOrDefault(c => c.gameObject.name == name);
+
+        public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {

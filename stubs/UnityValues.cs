@@ -30,6 +30,8 @@ namespace UnityEngine
         public static float Distance(Vector3 a, Vector3 b) => MathF.Sqrt((a - b).sqrMagnitude);
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
+        public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+        public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
@@ -60,6 +62,16 @@ namespace UnityEngine
         }
 
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
+
+        /// <summary>
+        /// Rotates v: v + w t + q x t, where t = 2 (q x v) and q is the vector part.
+        /// </summary>
+        public static Vector3 operator *(Quaternion q, Vector3 v)
+        {
+            Vector3 axis = new Vector3(q.x, q.y, q.z);
+            Vector3 t = Vector3.Cross(axis, v) * 2f;
+            return v + t * q.w + Vector3.Cross(axis, t);
+        }
     }
 
     public struct Color

@@ -98,6 +98,12 @@ namespace DropCrate.Tests
             Assert.Equal(64, sprite.m_icon.texture.width);
             Assert.Equal(DropCratePlugin.DropCratePinType, sprite.m_name);
 
+            // A world loaded again starts a new minimap, which gets the sprite as well.
+            new GameObject("Minimap").AddComponent<Minimap>();
+            Do("wait 0.0625");
+            Assert.Equal(DropCratePlugin.DropCratePinType, Minimap.instance.m_icons.Last().m_name);
+            Assert.Equal(64, Minimap.instance.m_icons.Last().m_icon.texture.width);
+
             File.Move(icon, icon + ".away");
             try
             {
