@@ -225,14 +225,13 @@ namespace DropCrate
             }
 
             float clusterRadius = DropCrateConfig.ClusterRadius.Value;
-            // Holds the drops not yet assigned to a cluster, not the ones already handled. The
-            // loop stops once too few remain to form a cluster.
-            HashSet<ItemDrop> processed = new HashSet<ItemDrop>(candidateDrops);
+            // The loop stops once too few unassigned drops remain to form a cluster.
+            HashSet<ItemDrop> unassigned = new HashSet<ItemDrop>(candidateDrops);
 
-            while (processed.Count >= threshold)
+            while (unassigned.Count >= threshold)
             {
                 // Set order is unspecified, so any remaining drop may become the seed.
-                IEnumerator<ItemDrop> enumerator = processed.GetEnumerator();
+                IEnumerator<ItemDrop> enumerator = unassigned.GetEnumerator();
                 if (!enumerator.MoveNext())
                 {
                     break;
@@ -240,7 +239,7 @@ namespace DropCrate
 
                 ItemDrop seed = enumerator.Current;
 
-                processed.Remove(seed);
+                unassigned.Remove(seed);
 
                 List<ItemDrop> cluster = new List<ItemDrop> { seed };
                 Vector3 seedPos = seed.transform.position;
@@ -251,7 +250,7 @@ namespace DropCrate
                 // within radius of a neighbour can still land in separate crates. Neighbours are
                 // gathered first and removed afterwards, because a HashSet must not be changed
                 // while it is enumerated.
-                foreach (ItemDrop other in processed)
+                foreach (ItemDrop other in unassigned)
                 {
                     if (other != null && Vector3.Distance(other.transform.position, seedPos) <= clusterRadius)
                     {
@@ -262,7 +261,7 @@ namespace DropCrate
                 foreach (ItemDrop neighbor in neighbors)
                 {
                     cluster.Add(neighbor);
-                    processed.Remove(neighbor);
+                    unassigned.Remove(neighbor);
                 }
 
                 // A cluster under the threshold is discarded from this pass, and its drops stay on
