@@ -175,11 +175,6 @@ namespace DropCrate
             if (m_container == null) return;
 
             int itemCount = GetTotalItemCount();
-            
-            if (m_container.GetInventory() != null)
-            {
-                m_container.GetInventory().NrOfItems();
-            }
 
             if (itemCount > 0)
             {

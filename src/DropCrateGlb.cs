@@ -537,7 +537,7 @@ namespace DropCrate
                     // Byte indices are always read packed, one byte each; any byteStride is not
                     // applied here.
                     int off = byteOffset + i;
-                    if (off < binData.Length) arr[i] = (int)binData[off];
+                    if (off < binData.Length) arr[i] = binData[off];
                 }
             }
             return arr;

@@ -389,9 +389,8 @@ namespace DropCrate
                 // Check if partial stack was added (inventory had partial space)
                 if (item.m_stack < originalStack && item.m_stack > 0)
                 {
-                    // Writes the remainder into the network state as well, so other clients see
-                    // the reduced stack.
-                    drop.m_itemData.m_stack = item.m_stack;
+                    // Writes the remainder into the network state, so other clients see the
+                    // reduced stack.
                     var nview = drop.GetComponent<ZNetView>();
                     if (nview != null && nview.IsValid())
                     {

@@ -74,7 +74,6 @@ public class Inventory
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public int NrOfItems() => m_inventory.Count;
     public void RemoveAll() => m_inventory.Clear();
 
     /// <summary>
