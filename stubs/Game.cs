@@ -148,17 +148,19 @@ public static class ZDOVars
 public class ZNetView : MonoBehaviour
 {
     private ZDO m_zdo;
-    private bool m_owner;
 
-    private void Awake()
-    {
-        m_zdo = new ZDO();
-        m_owner = true;
-    }
+    private void Awake() => m_zdo = new ZDO();
 
     public bool IsValid() => m_zdo != null;
-    public bool IsOwner() => m_owner;
-    public void ClaimOwnership() => m_owner = true;
+
+    /// <summary>
+    /// This single local world is the only peer, so it owns every object.
+    /// </summary>
+    public bool IsOwner() => true;
+
+    public void ClaimOwnership()
+    {
+    }
     public ZDO GetZDO() => m_zdo;
 }
 
